@@ -1,0 +1,8 @@
+using Callevan.Pos.Bridge;
+namespace Callevan.Pos.Bridge
+{
+    /// <summary>
+    /// The process referral event handler
+    /// </summary>
+    public delegate void ProcessReferralEventHandler(object sender, ProcessReferralEventArgs e);
+}

@@ -1,0 +1,8 @@
+using Callevan.Pos.Bridge;
+namespace Callevan.Pos.Bridge
+{
+    /// <summary>
+    /// The status update event handler
+    /// </summary>
+    public delegate void StatusUpdateEventHandler(object sender, StatusUpdateEventArgs e);
+}

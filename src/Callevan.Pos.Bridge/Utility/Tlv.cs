@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+
+namespace Callevan.Pos.Bridge.Utility
+{
+	internal class Tlv
+	{
+        public byte[] Tag;
+		public byte[] Value;
+
+        public byte Length => (byte)Math.Min(Value.Length, 255);
+
+        public byte[] ToArray()
+		{
+			using (var dataStream = new MemoryStream())
+			{
+				dataStream.Write(Tag, 0, Tag.Length);
+				dataStream.WriteByte(Length);
+				dataStream.Write(Value, 0, Value.Length);
+				return dataStream.ToArray();
+			}
+		}
+
+		public Tlv(int tag, params byte[] value)
+		{
+			Tag = BitConverter.GetBytes(tag);
+			if (BitConverter.IsLittleEndian)
+				Array.Reverse(Tag);
+			Value = value;
+		}
+
+		public Tlv(short tag, params byte[] value)
+		{
+			Tag = BitConverter.GetBytes(tag);
+			if (BitConverter.IsLittleEndian)
+				Array.Reverse(Tag);
+			Value = value;
+		}
+
+		public Tlv(byte tag, params byte[] value)
+		{
+            Tag = new[] { tag };
+			Value = value;
+		}
+
+        public Tlv(byte[] tag, params byte[] value)
+        {
+            Tag = tag;
+			Value = value;
+        }
+    }
+}
