@@ -176,7 +176,7 @@ namespace Callevan.Pos.Bridge
                 Debug(method, "Error connecting. " + ex.Message);
             }
 
-            TerminalState = _socket.Connected ? TerminalState.Connected : TerminalState.NotConnected;
+            TerminalState = _socket.Connected ? TerminalState.Idle : TerminalState.NotConnected;
             return _socket.Connected;
         }
 
@@ -537,7 +537,7 @@ namespace Callevan.Pos.Bridge
             catch (SocketException ex)
             {
                 // non-blocking connect still in progress: wait for it to complete
-                if (ex.ErrorCode == 10035 || ex.ErrorCode == 10037)
+                if (ex.SocketErrorCode == SocketError.WouldBlock || ex.SocketErrorCode == SocketError.AlreadyInProgress)
                 {
                     if (client.Client.Poll(3000000, SelectMode.SelectWrite))
                     {

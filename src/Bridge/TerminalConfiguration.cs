@@ -83,9 +83,9 @@ namespace Callevan.Pos.Bridge
         /// <value>The preference.</value>
         public HostnamePreference HostnamePreference { get; set; }
 
-        internal string CallevanInformationHost { get { return "gateway.example"; } }
+        internal string CallevanInformationHost { get; set; } = "gateway.example";
 
-        internal int CallevanInformationPort { get { return 8932; } }
+        internal int CallevanInformationPort { get; set; } = 8932;
 
         /// <summary>
         /// Gets or sets the time allowed to log in to the terminal.

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using System.Collections.Generic;
 using Callevan.Pos.Bridge.Utility;
+using MethodInfo = Callevan.Pos.Bridge.Utility.MethodInfo;
 #endregion
 
 namespace Callevan.Pos.Bridge.Terminal

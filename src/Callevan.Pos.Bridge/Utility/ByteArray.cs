@@ -12,7 +12,7 @@ namespace Callevan.Pos.Bridge.Utility
         /// <summary>
         /// The Ebcdic Code Page Encoding
         /// </summary>
-        public static Encoding Ebcdic { get; } = Encoding.GetEncoding("IBM037");
+        public static Encoding Ebcdic { get; } = CodePagesEncodingProvider.Instance.GetEncoding("IBM037");
 
         /// <summary>
         /// byte array Equality Comparision

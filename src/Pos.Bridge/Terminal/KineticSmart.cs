@@ -243,7 +243,7 @@ namespace Callevan.Pos.Bridge.Terminal
 
                 string url = ApiUrl + "/api/v1/info.json";
                 InfoResponse response = HttpGet<InfoResponse>(url, false, TimeoutEventSource.Login);
-                TerminalCapabilities.HasReceiptPrinter = response.HasPrinter ? TriState.Yes : TriState.No;
+                TerminalCapabilities.HasReceiptPrinter = response.HasPrinter ? TriState.True : TriState.False;
                 TerminalVersion = response.Version;
                 if (response.IsBusy)
                 {
@@ -339,7 +339,7 @@ namespace Callevan.Pos.Bridge.Terminal
                 TransactionDetail.TerminalId = settings.TerminalId;
                 TransactionDetail.CurrencyCode = settings.CurrencyCode.PadLeft(4, '0').Right(3);
 
-                if (TransactionDetail.TransactionType == TransactionType.NA)
+                if (TransactionDetail.TransactionType == TransactionType.None)
                 {
                     throw new ApplicationException("Invalid transaction type");
                 }
