@@ -94,10 +94,10 @@ namespace Callevan.Pos.Bridge.Tests
         }
 
         [Fact]
-        public void ResultFollowsThePence()
+        public async Task ResultFollowsThePence()
         {
-            var results = Task.WhenAll(new[] { 1005, 1004, 1012, 1030 }.Select(amount =>
-                Task.Run(() => Till.Simulator().StartTransaction(TransactionType.Sale, amount)))).Result;
+            var results = await Task.WhenAll(new[] { 1005, 1004, 1012, 1030 }.Select(amount =>
+                Task.Run(() => Till.Simulator().StartTransaction(TransactionType.Sale, amount))));
             Assert.Equal(new[] { TransactionResult.Declined, TransactionResult.KeepCard, TransactionResult.Void, TransactionResult.Error }, results);
         }
     }
@@ -159,7 +159,7 @@ namespace Callevan.Pos.Bridge.Tests
         }
 
         [Fact]
-        public void CancelVoidsTheSale()
+        public async Task CancelVoidsTheSale()
         {
             var terminal = Till.Simulator();
             var presentCard = new ManualResetEventSlim();
@@ -167,7 +167,7 @@ namespace Callevan.Pos.Bridge.Tests
             var sale = Task.Run(() => terminal.StartTransaction(TransactionType.Sale, 1000));
             Assert.True(presentCard.Wait(30000));
             terminal.Cancel();
-            Assert.Equal(TransactionResult.Void, sale.Result);
+            Assert.Equal(TransactionResult.Void, await sale);
         }
     }
 

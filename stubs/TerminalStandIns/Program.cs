@@ -1,0 +1,20 @@
+// Starts every stand-in on its default port on loopback and runs until stopped (Ctrl+C).
+using System;
+using System.Threading;
+
+namespace TerminalStandIns
+{
+    public static class Program
+    {
+        public static void Main()
+        {
+            using var informationHost = new InformationHost();
+            Console.WriteLine($"Callevan information host stand-in: 127.0.0.1:{informationHost.Port}, API key {informationHost.ApiKey}");
+
+            Console.WriteLine("Running; Ctrl+C stops.");
+            var stop = new ManualResetEventSlim();
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+            stop.Wait();
+        }
+    }
+}
