@@ -1,5 +1,6 @@
-// Starts every stand-in on its default port on loopback and runs until stopped (Ctrl+C).
+// Starts every stand-in on its default port on loopback and runs until stopped (Ctrl+C or SIGTERM).
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace TerminalStandIns
@@ -14,9 +15,13 @@ namespace TerminalStandIns
             using var pax = new PaxTerminal(informationHost);
             Console.WriteLine($"PAX POSitive WebLink stand-in: https://localhost:{pax.Port}, pairing device id {pax.PairingDeviceId}, pairing code {pax.PairingCode}");
 
-            Console.WriteLine("Running; Ctrl+C stops.");
+            using var kinetic = new KineticTerminal(informationHost);
+            Console.WriteLine($"Kinetic Smart stand-in: https://localhost:{kinetic.Port}, credentials {kinetic.Password}||{kinetic.Username}, announcing to UDP 127.0.0.1:{KineticTerminal.DiscoveryPort}");
+
+            Console.WriteLine("Running; Ctrl+C or SIGTERM stops.");
             var stop = new ManualResetEventSlim();
-            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+            using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, signal => { signal.Cancel = true; stop.Set(); });
+            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; stop.Set(); });
             stop.Wait();
         }
     }

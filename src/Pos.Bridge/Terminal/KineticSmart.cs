@@ -97,9 +97,9 @@ namespace Callevan.Pos.Bridge.Terminal
 
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
+            var httpClientHandler = new HttpClientHandler { ServerCertificateCustomValidationCallback = ValidateServerCertificate };
 
-            _httpClient = new HttpClient
+            _httpClient = new HttpClient(httpClientHandler)
             {
                 Timeout = TimeSpan.FromMilliseconds(TerminalConfiguration.TransactionTimeout)
             };

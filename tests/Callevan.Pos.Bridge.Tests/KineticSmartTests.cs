@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Callevan.Pos.Bridge;
+using TerminalStandIns;
+using Xunit;
+
+namespace Callevan.Pos.Bridge.Tests
+{
+    public sealed class KineticStandIns : IDisposable
+    {
+        public InformationHost InformationHost { get; } = new InformationHost(0);
+        public KineticTerminal Kinetic { get; }
+
+        public KineticStandIns()
+        {
+            Kinetic = new KineticTerminal(InformationHost, 0);
+        }
+
+        public void Dispose()
+        {
+            Kinetic.Dispose();
+            InformationHost.Dispose();
+        }
+    }
+
+    public class KineticSmartTests : IClassFixture<KineticStandIns>
+    {
+        private readonly KineticTerminal _kinetic;
+
+        public KineticSmartTests(KineticStandIns standIns)
+        {
+            _kinetic = standIns.Kinetic;
+        }
+
+        private TerminalBase Driver(string hostname = "localhost")
+        {
+            var terminal = TerminalFactory.Create(44443);
+            terminal.TerminalConfiguration.Hostname = hostname;
+            terminal.TerminalConfiguration.Port = _kinetic.Port;
+            terminal.TerminalConfiguration.Credentials = _kinetic.Password + "||" + _kinetic.Username;
+            terminal.TerminalConfiguration.PollFrequency = 50;
+            return terminal;
+        }
+
+        private TerminalBase LoggedIn()
+        {
+            var terminal = Driver();
+            Assert.True(terminal.SharedLogin());
+            return terminal;
+        }
+
+        [Fact]
+        public void LogsInWithItsCredentials()
+        {
+            var terminal = LoggedIn();
+            Assert.Equal("3.2.1", terminal.TerminalVersion);
+            Assert.Equal(TriState.True, terminal.TerminalCapabilities.HasReceiptPrinter);
+            Assert.Null(terminal.LastError);    // all settings updated
+            Assert.True(terminal.Logout());
+            terminal.Close();
+            Assert.False(terminal.IsConnected);
+
+            var refused = Driver();
+            refused.TerminalConfiguration.Password = "wrong";
+            Assert.True(refused.Connect());
+            Assert.False(refused.Login());
+            Assert.Equal("Invalid username or password", refused.LastError.Message);
+        }
+
+        [Fact]
+        public void PreferIpAddressConnectsByAddress()
+        {
+            var terminal = Driver("127.0.0.1");
+            terminal.TerminalConfiguration.HostnamePreference = HostnamePreference.PreferIpAddress;
+            Assert.True(terminal.SharedLogin());
+        }
+
+        [Fact]
+        public void SaleAndRefundAreAuthorised()
+        {
+            var terminal = LoggedIn();
+            var statuses = new List<TransactionStatus>();
+            var states = new List<TerminalState>();
+            terminal.StatusUpdate += (s, e) => { statuses.Add(e.Status); states.Add(terminal.TerminalState); };
+
+            Assert.Equal(TransactionResult.Authorised, terminal.StartTransaction(TransactionType.Sale, 1000));
+            Assert.Equal(new[] { TransactionStatus.InsertCard, TransactionStatus.CardAccepted, TransactionStatus.Authorising, TransactionStatus.DisplayOnly }, statuses);
+            Assert.Equal(TerminalState.Busy, states[0]);
+            Assert.Equal(TerminalState.Idle, terminal.TerminalState);
+            var detail = terminal.TransactionDetail;
+            Assert.Equal("4400987", detail.MerchantId);
+            Assert.Equal("22180077", detail.TerminalId);
+            Assert.Equal("826", detail.CurrencyCode);
+            Assert.NotEqual(0, detail.ReceiptNumber);
+            Assert.Matches("^[0-9]{6}$", detail.AuthorisationCode);
+            Assert.Equal("541333******4111", detail.CardNumber);
+            Assert.Equal(CardType.MastercardDebit, detail.CardType);
+            Assert.Equal(CardInputMethod.Chip, detail.CardInputMethod);
+            Assert.Equal("2812", detail.ExpiryDate);
+
+            Assert.Equal(TransactionResult.Authorised, terminal.StartTransaction(TransactionType.Refund, 500));
+            Assert.Equal(TransactionResult.Declined, terminal.StartTransaction(TransactionType.Sale, 1005));
+        }
+
+        [Fact]
+        public void FollowUpTransactionIsFollowed()
+        {
+            var terminal = LoggedIn();
+            Assert.Equal(TransactionResult.Authorised, terminal.StartTransaction(TransactionType.Sale, 1009));
+            var followUp = Assert.Single(terminal.TransactionDetail.FollowOnTransactionUuids);
+            Assert.NotEqual(terminal.TransactionDetail.TransactionUuid, followUp);
+        }
+
+        [Fact]
+        public async Task CancelVoidsTheSale()
+        {
+            var terminal = LoggedIn();
+            var insertCard = new ManualResetEventSlim();
+            terminal.StatusUpdate += (s, e) => { if (e.Status == TransactionStatus.InsertCard) insertCard.Set(); };
+            var sale = Task.Run(() => terminal.StartTransaction(TransactionType.Sale, 1000));
+            Assert.True(insertCard.Wait(30000));
+            terminal.Cancel();
+            Assert.Equal(TransactionResult.Void, await sale);
+        }
+
+        [Fact]
+        public void ReconcilesAndDiscovers()
+        {
+            var terminal = LoggedIn();
+            Assert.True(terminal.ReconcileTotals());
+
+            var found = terminal.DiscoverTerminals(2500).Single(t => t.Port == _kinetic.Port);
+            Assert.Equal(_kinetic.Name, found.Name);
+            Assert.Equal("localhost", found.Hostname);
+            Assert.Equal(_kinetic.SerialNumber, found.SerialNumber);
+        }
+    }
+}
