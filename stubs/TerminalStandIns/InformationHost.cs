@@ -8,7 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 
 namespace TerminalStandIns
 {
@@ -42,7 +42,7 @@ namespace TerminalStandIns
             ApiKey = apiKey;
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
-            Task.Run(AcceptLoop);
+            new Thread(AcceptLoop) { IsBackground = true }.Start();
         }
 
         /// <summary>Holds a completed transaction, with a new cross reference and card tracking token.</summary>
@@ -69,14 +69,14 @@ namespace TerminalStandIns
             return transaction;
         }
 
-        private async Task AcceptLoop()
+        private void AcceptLoop()
         {
             while (true)
             {
                 TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(); }
+                try { client = _listener.AcceptTcpClient(); }
                 catch (Exception) { return; }
-                _ = Task.Run(() => Answer(client));
+                new Thread(() => Answer(client)) { IsBackground = true }.Start();
             }
         }
 
