@@ -18,6 +18,9 @@ namespace TerminalStandIns
             using var kinetic = new KineticTerminal(informationHost);
             Console.WriteLine($"Kinetic Smart stand-in: https://localhost:{kinetic.Port}, credentials {kinetic.Password}||{kinetic.Username}, announcing to UDP 127.0.0.1:{KineticTerminal.DiscoveryPort}");
 
+            using var spire = new SpireTerminal(informationHost);
+            Console.WriteLine($"Spire SPx stand-in: localhost:{spire.Port}, password {spire.Password}");
+
             Console.WriteLine("Running; Ctrl+C or SIGTERM stops.");
             var stop = new ManualResetEventSlim();
             using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, signal => { signal.Cancel = true; stop.Set(); });
