@@ -11,6 +11,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Callevan.Pos.Bridge.Terminal.Kinetic;
 using Callevan.Pos.Bridge.Utility;
 using MethodInfo = Callevan.Pos.Bridge.Utility.MethodInfo;
@@ -445,10 +446,10 @@ namespace Callevan.Pos.Bridge.Terminal
 
                     return result;
                 }
-                catch (WebException webException)
+                catch (AggregateException webException)
                 {
-                    if ((webException.Status == WebExceptionStatus.Timeout ||
-                         webException.Status == WebExceptionStatus.ConnectFailure))
+                    if ((webException.InnerException is TaskCanceledException ||
+                         webException.InnerException is HttpRequestException))
                     {
                         if (OnTimeout(timeoutEventSource, ++timeoutAttempts, commandIssuedTime))
                         {
@@ -500,10 +501,10 @@ namespace Callevan.Pos.Bridge.Terminal
 
                     return result;
                 }
-                catch (WebException webException)
+                catch (AggregateException webException)
                 {
-                    if ((webException.Status == WebExceptionStatus.Timeout ||
-                         webException.Status == WebExceptionStatus.ConnectFailure))
+                    if ((webException.InnerException is TaskCanceledException ||
+                         webException.InnerException is HttpRequestException))
                     {
                         /* If a timeout is triggered, then check whether we should start polling */
                         if (OnTimeout(timeoutEventSource, ++timeoutAttempts, commandIssuedTime))
@@ -752,9 +753,9 @@ namespace Callevan.Pos.Bridge.Terminal
                         url = $"{ApiUrl}/api/v1/transaction.json?uuid={uuid:D}";
                     }
                 }
-                catch (WebException webException)
+                catch (AggregateException webException)
                 {
-                    if (webException.Status == WebExceptionStatus.Timeout || webException.Status == WebExceptionStatus.ConnectFailure)
+                    if (webException.InnerException is TaskCanceledException || webException.InnerException is HttpRequestException)
                     {
                         if (OnTimeout(timeoutEventSource, ++timeoutAttempts, commandIssuedTime))
                         {

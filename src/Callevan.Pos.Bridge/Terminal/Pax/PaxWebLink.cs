@@ -10,6 +10,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Callevan.Pos.Bridge.Terminal
 {
@@ -409,11 +410,11 @@ namespace Callevan.Pos.Bridge.Terminal
                     };
 
                 }
-                catch (WebException ex)
+                catch (AggregateException ex)
                 {
 
-                    if (ex.Status == WebExceptionStatus.Timeout ||
-                        ex.Status == WebExceptionStatus.ConnectFailure)
+                    if (ex.InnerException is TaskCanceledException ||
+                        ex.InnerException is HttpRequestException)
                             if (OnTimeout(timeoutEventSource, ++retry, startTime))
                                 continue;
 
@@ -467,11 +468,11 @@ namespace Callevan.Pos.Bridge.Terminal
                     };
 
                 }
-                catch (WebException ex)
+                catch (AggregateException ex)
                 {
 
-                    if (ex.Status == WebExceptionStatus.Timeout ||
-                        ex.Status == WebExceptionStatus.ConnectFailure)
+                    if (ex.InnerException is TaskCanceledException ||
+                        ex.InnerException is HttpRequestException)
                             if (OnTimeout(timeoutEventSource, ++retry, startTime))
                                 continue;
 
@@ -516,11 +517,11 @@ namespace Callevan.Pos.Bridge.Terminal
                         ResponseBody = responseBody
                     };
                 }
-                catch (WebException ex)
+                catch (AggregateException ex)
                 {
 
-                    if (ex.Status == WebExceptionStatus.Timeout ||
-                        ex.Status == WebExceptionStatus.ConnectFailure)
+                    if (ex.InnerException is TaskCanceledException ||
+                        ex.InnerException is HttpRequestException)
                             if (OnTimeout(timeoutEventSource, ++retry, startTime))
                                 continue;
 
@@ -578,11 +579,11 @@ namespace Callevan.Pos.Bridge.Terminal
                         ResponseBody = responseBody
                     };
                 }
-                catch (WebException ex)
+                catch (AggregateException ex)
                 {
 
-                    if (ex.Status == WebExceptionStatus.Timeout ||
-                        ex.Status == WebExceptionStatus.ConnectFailure)
+                    if (ex.InnerException is TaskCanceledException ||
+                        ex.InnerException is HttpRequestException)
                             if (OnTimeout(timeoutEventSource, ++retry, startTime))
                                 continue;
 
@@ -683,11 +684,11 @@ namespace Callevan.Pos.Bridge.Terminal
                     if (response.StatusCode == HttpStatusCode.OK) return txResponse;
 
                 }
-                catch (WebException ex)
+                catch (AggregateException ex)
                 {
 
-                    if (ex.Status == WebExceptionStatus.Timeout ||
-                        ex.Status == WebExceptionStatus.ConnectFailure)
+                    if (ex.InnerException is TaskCanceledException ||
+                        ex.InnerException is HttpRequestException)
                             if (OnTimeout(timeoutEventSource, ++retry, startTime))
                                 continue;
                             else
