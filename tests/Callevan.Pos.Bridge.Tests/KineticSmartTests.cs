@@ -9,30 +9,13 @@ using Xunit;
 
 namespace Callevan.Pos.Bridge.Tests
 {
-    public sealed class KineticStandIns : IDisposable
-    {
-        public InformationHost InformationHost { get; } = new InformationHost(0);
-        public KineticTerminal Kinetic { get; }
-
-        public KineticStandIns()
-        {
-            Kinetic = new KineticTerminal(InformationHost, 0);
-        }
-
-        public void Dispose()
-        {
-            Kinetic.Dispose();
-            InformationHost.Dispose();
-        }
-    }
-
     public class KineticSmartTests : IClassFixture<KineticStandIns>
     {
         private readonly KineticTerminal _kinetic;
 
         public KineticSmartTests(KineticStandIns standIns)
         {
-            _kinetic = standIns.Kinetic;
+            _kinetic = standIns.Terminal;
         }
 
         private TerminalBase Driver(string hostname = "localhost")
@@ -118,12 +101,7 @@ namespace Callevan.Pos.Bridge.Tests
         public async Task CancelVoidsTheSale()
         {
             var terminal = LoggedIn();
-            var insertCard = new ManualResetEventSlim();
-            terminal.StatusUpdate += (s, e) => { if (e.Status == TransactionStatus.InsertCard) insertCard.Set(); };
-            var sale = Task.Run(() => terminal.StartTransaction(TransactionType.Sale, 1000));
-            Assert.True(insertCard.Wait(30000));
-            terminal.Cancel();
-            Assert.Equal(TransactionResult.Void, await sale);
+            Assert.Equal(TransactionResult.Void, await Till.CancelledSale(terminal));
         }
 
         [Fact]

@@ -8,23 +8,6 @@ using Xunit;
 
 namespace Callevan.Pos.Bridge.Tests
 {
-    public sealed class PaxStandIns : IDisposable
-    {
-        public InformationHost InformationHost { get; } = new InformationHost(0);
-        public PaxTerminal Pax { get; }
-
-        public PaxStandIns()
-        {
-            Pax = new PaxTerminal(InformationHost, 0);
-        }
-
-        public void Dispose()
-        {
-            Pax.Dispose();
-            InformationHost.Dispose();
-        }
-    }
-
     public class PaxWebLinkTests : IClassFixture<PaxStandIns>
     {
         private readonly PaxStandIns _standIns;
@@ -38,7 +21,7 @@ namespace Callevan.Pos.Bridge.Tests
         {
             var terminal = TerminalFactory.Create(8080);
             terminal.TerminalConfiguration.Hostname = "localhost";
-            terminal.TerminalConfiguration.Port = _standIns.Pax.Port;
+            terminal.TerminalConfiguration.Port = _standIns.Terminal.Port;
             terminal.TerminalConfiguration.PollFrequency = 50;
             return terminal;
         }
@@ -46,7 +29,7 @@ namespace Callevan.Pos.Bridge.Tests
         private TerminalBase LoggedIn()
         {
             var terminal = Driver();
-            Assert.True(terminal.Pair(_standIns.Pax.PairingDeviceId, _standIns.Pax.PairingCode));
+            Assert.True(terminal.Pair(_standIns.Terminal.PairingDeviceId, _standIns.Terminal.PairingCode));
             Assert.True(terminal.SharedLogin());
             return terminal;
         }
@@ -56,12 +39,12 @@ namespace Callevan.Pos.Bridge.Tests
         {
             var terminal = Driver();
             Assert.True(terminal.TerminalCapabilities.RequiresPairing);
-            Assert.True(terminal.Pair(_standIns.Pax.PairingDeviceId, _standIns.Pax.PairingCode));
-            Assert.Equal(_standIns.Pax.SerialNumber, terminal.TerminalConfiguration.Username);
+            Assert.True(terminal.Pair(_standIns.Terminal.PairingDeviceId, _standIns.Terminal.PairingCode));
+            Assert.Equal(_standIns.Terminal.SerialNumber, terminal.TerminalConfiguration.Username);
             Assert.Matches("^[0-9A-F]{32}$", terminal.TerminalConfiguration.Password);
 
             var refused = Driver();
-            Assert.False(refused.Pair(_standIns.Pax.PairingDeviceId, "000000"));
+            Assert.False(refused.Pair(_standIns.Terminal.PairingDeviceId, "000000"));
             Assert.Equal("Invalid pairing device id or code", refused.LastError.Message);
         }
 
@@ -127,12 +110,7 @@ namespace Callevan.Pos.Bridge.Tests
         public async Task CancelVoidsTheSale()
         {
             var terminal = LoggedIn();
-            var insertCard = new ManualResetEventSlim();
-            terminal.StatusUpdate += (s, e) => { if (e.Status == TransactionStatus.InsertCard) insertCard.Set(); };
-            var sale = Task.Run(() => terminal.StartTransaction(TransactionType.Sale, 1000));
-            Assert.True(insertCard.Wait(30000));
-            terminal.Cancel();
-            Assert.Equal(TransactionResult.Void, await sale);
+            Assert.Equal(TransactionResult.Void, await Till.CancelledSale(terminal));
         }
 
         [Fact]

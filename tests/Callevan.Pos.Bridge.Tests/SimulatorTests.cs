@@ -10,16 +10,6 @@ using Xunit;
 namespace Callevan.Pos.Bridge.Tests
 {
     // Simulator transactions sleep for seconds: each class runs in parallel with the others.
-    internal static class Till
-    {
-        public static TerminalBase Simulator()
-        {
-            var terminal = TerminalFactory.Create(0);
-            Assert.True(terminal.SharedLogin());
-            return terminal;
-        }
-    }
-
     public class TerminalFactoryTests
     {
         [Fact]
@@ -162,12 +152,7 @@ namespace Callevan.Pos.Bridge.Tests
         public async Task CancelVoidsTheSale()
         {
             var terminal = Till.Simulator();
-            var presentCard = new ManualResetEventSlim();
-            terminal.StatusUpdate += (s, e) => { if (e.Status == TransactionStatus.InsertCard) presentCard.Set(); };
-            var sale = Task.Run(() => terminal.StartTransaction(TransactionType.Sale, 1000));
-            Assert.True(presentCard.Wait(30000));
-            terminal.Cancel();
-            Assert.Equal(TransactionResult.Void, await sale);
+            Assert.Equal(TransactionResult.Void, await Till.CancelledSale(terminal));
         }
     }
 

@@ -6,38 +6,6 @@ using Xunit;
 
 namespace Callevan.Pos.Bridge.Tests
 {
-    public sealed class SpireStandIns : IDisposable
-    {
-        public InformationHost InformationHost { get; } = new InformationHost(0);
-        public SpireTerminal Spire { get; }
-
-        public SpireStandIns()
-        {
-            Spire = new SpireTerminal(InformationHost, 0);
-        }
-
-        public TerminalBase Driver()
-        {
-            var terminal = TerminalFactory.Create(22000);
-            terminal.TerminalConfiguration.Hostname = "localhost";
-            terminal.TerminalConfiguration.Port = Spire.Port;
-            return terminal;
-        }
-
-        public TerminalBase LoggedIn()
-        {
-            var terminal = Driver();
-            Assert.True(terminal.SharedLogin());
-            return terminal;
-        }
-
-        public void Dispose()
-        {
-            Spire.Dispose();
-            InformationHost.Dispose();
-        }
-    }
-
     public class SpireSPxTests : IClassFixture<SpireStandIns>
     {
         private readonly SpireStandIns _standIns;
