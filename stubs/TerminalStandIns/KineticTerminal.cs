@@ -135,16 +135,16 @@ namespace TerminalStandIns
             {
                 return Reply(new Dictionary<string, object> { ["success"] = false, ["status"] = "Busy", ["description"] = "Transaction in progress" });
             }
-            var transaction = Begin(type, Body(context).GetProperty("amount").GetInt32(), Stages);
+            var transaction = Begin(Guid.NewGuid(), type, Body(context).GetProperty("amount").GetInt32(), Stages);
             return Reply(new Dictionary<string, object>
             {
                 ["success"] = true, ["uuid"] = transaction.Uuid, ["status"] = "Started", ["description"] = "Transaction started"
             });
         }
 
-        private KineticTransaction Begin(string type, int amount, string[] stages)
+        private KineticTransaction Begin(Guid uuid, string type, int amount, string[] stages)
         {
-            var transaction = new KineticTransaction { Uuid = Guid.NewGuid(), Type = type, Amount = amount, Stages = stages };
+            var transaction = new KineticTransaction { Uuid = uuid, Type = type, Amount = amount, Stages = stages };
             _transactions[transaction.Uuid] = transaction;
             _current = transaction;
             return transaction;
@@ -182,10 +182,7 @@ namespace TerminalStandIns
 
         private IResult Close(HttpContext context)
         {
-            var transaction = Begin("close", 0, Array.Empty<string>());
-            _transactions.Remove(transaction.Uuid);
-            transaction.Uuid = Body(context).GetProperty("uuid").GetGuid();
-            _transactions[transaction.Uuid] = transaction;
+            var transaction = Begin(Body(context).GetProperty("uuid").GetGuid(), "close", 0, Array.Empty<string>());
             return Reply(new Dictionary<string, object> { ["success"] = true, ["uuid"] = transaction.Uuid });
         }
 
@@ -222,7 +219,7 @@ namespace TerminalStandIns
                 _informationHost.Add(MerchantId.Substring(MerchantId.Length - 7), TerminalId, messageNumber, transaction.Amount, "MD", authorisationCode, "2812", "2201");
                 if (transaction.Amount % 100 == 9 && !transaction.IsFollowUp)
                 {
-                    var followUp = Begin(transaction.Type, transaction.Amount, new[] { "EMV: Sending transaction..." });
+                    var followUp = Begin(Guid.NewGuid(), transaction.Type, transaction.Amount, new[] { "EMV: Sending transaction..." });
                     followUp.IsFollowUp = true;
                     detail["followup_txn_uuid"] = followUp.Uuid;
                 }
