@@ -571,7 +571,7 @@ namespace Callevan.Pos.Bridge.Terminal
                         TransactionDetail.AuthorisationCode = string.Empty;
                         TransactionDetail.AuthorisationMessage = "REFUND ACCEPTED";
                     }
-                    else
+                    else if (!TransactionDetail.IsReferred)
                     {
                         _authCode = CryptoRng.GetString(6, CharacterSet.Numerics) ?? "";
                         TransactionDetail.AuthorisationCode = _authCode;

@@ -118,6 +118,7 @@ namespace Callevan.Pos.Bridge.Tests
             terminal.ProcessReferral += (s, e) => e.AuthorisationCode = authorisationCode;
             Assert.Equal(expected, terminal.StartTransaction(TransactionType.Sale, 1002));
             Assert.True(terminal.TransactionDetail.IsReferred);
+            Assert.Equal(authorisationCode, terminal.TransactionDetail.AuthorisationCode);
         }
     }
 
