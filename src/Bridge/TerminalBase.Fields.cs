@@ -143,7 +143,7 @@ namespace Callevan.Pos.Bridge
             _closeTimestamp = DateTime.UtcNow;
             TerminalState = TerminalState.NotConnected;
             if (_socket == null) { Debug(MethodInfo.GetClassAndMethod(), "Connection already closed"); return; }
-            try { _socket.Shutdown(SocketShutdown.Both); _socket.Close(); Debug(MethodInfo.GetClassAndMethod(), "Connection closed"); } catch (Exception ex) { Debug(MethodInfo.GetClassAndMethod(), "Error closing connection. " + ex.Message); } finally { _socket = null; }
+            try { _socket.Shutdown(SocketShutdown.Both); Debug(MethodInfo.GetClassAndMethod(), "Connection closed"); } catch (Exception ex) { Debug(MethodInfo.GetClassAndMethod(), "Error closing connection. " + ex.Message); } finally { _socket.Close(); _socket = null; }
         }
 
         /// <summary>
@@ -162,6 +162,7 @@ namespace Callevan.Pos.Bridge
             var delta = (int)(DateTime.UtcNow - _closeTimestamp).TotalMilliseconds;
             if (delta < ReconnectDelay) { System.Threading.Thread.Sleep(ReconnectDelay - delta); }
 
+            _socket?.Close();
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
                       { LingerState = new LingerOption(false, 0), NoDelay = true, ExclusiveAddressUse = false, UseOnlyOverlappedIO = true };
             try
@@ -392,7 +393,7 @@ namespace Callevan.Pos.Bridge
                         return true;
                     }
                 }
-                catch { Close(); }
+                catch (Exception ex) { LastError = ex; Close(); }
             }
 
             Debug(MethodInfo.GetClassAndMethod(), "Login time expired");

@@ -110,7 +110,7 @@ namespace Callevan.Pos.Bridge.Terminal.Pax
     internal class StatusResponse : PaxHttpResponse
     {
         [DataMember(Name = "Statuses", EmitDefaultValue = false)]
-        public string Statuses { get; set; }
+        public List<Status> Statuses { get; set; }
     }
 
     [DataContract]

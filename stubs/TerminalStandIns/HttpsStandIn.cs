@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
 namespace TerminalStandIns
@@ -16,6 +17,12 @@ namespace TerminalStandIns
     {
         /// <summary>JSON with the member names as written.</summary>
         public static readonly JsonSerializerOptions Json = new JsonSerializerOptions();
+
+        /// <summary>JSON whose content type names the windows-1252 character set, as some terminals send it.</summary>
+        public static IResult Windows1252(object body)
+        {
+            return Results.Bytes(JsonSerializer.SerializeToUtf8Bytes(body, Json), "application/json; charset=windows-1252");
+        }
 
         public static X509Certificate2 Certificate(string subject, params string[] dnsNames)
         {

@@ -1,8 +1,10 @@
 // Stand-in for a Kinetic Smart terminal's REST API (HTTPS with Basic auth, default port 44443) and
 // its UDP announcements, answering only what KineticSmart calls. Its certificate names a host under
 // devices.kineticsmart.com first, then localhost, and is trusted through the current user's Root store
-// while the stand-in runs. The outcome comes from the amount in pence: ..05 declined, ..09 approved
-// with a follow-up transaction, otherwise approved.
+// while the stand-in runs. A completed transaction's detail ends with the card verification value.
+// The outcome comes from the amount in pence: ..05 declined, ..09 approved with a follow-up
+// transaction, ..06 approved with a final reply whose content type names the windows-1252 character
+// set, otherwise approved.
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
@@ -164,11 +166,12 @@ namespace TerminalStandIns
                 });
             }
             transaction.Detail ??= Complete(transaction);
-            return Reply(new Dictionary<string, object>
+            var complete = new Dictionary<string, object>
             {
                 ["success"] = true, ["status"] = "Complete", ["description"] = "Transaction " + transaction.Detail["result"],
                 [transaction.Uuid.ToString("D")] = transaction.Detail
-            });
+            };
+            return transaction.Amount % 100 == 6 ? HttpsStandIn.Windows1252(complete) : Reply(complete);
         }
 
         private IResult Cancel(HttpContext context)
@@ -212,7 +215,8 @@ namespace TerminalStandIns
                 ["account_number"] = "541333******4111", ["card_network"] = "mastercard", ["network_type"] = "debit",
                 ["card_expiry"] = "1228", ["data_source"] = "insert", ["verified_by_pin"] = true,
                 ["emv_icc_appid"] = "A0000000041010", ["emv_app_cryptogram"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)),
-                ["emv_pan_seq_num"] = "01", ["online_attempted"] = true, ["transaction_type"] = transaction.Type
+                ["emv_pan_seq_num"] = "01", ["online_attempted"] = true, ["transaction_type"] = transaction.Type,
+                ["card_verification_value"] = "737"
             };
             if (approved)
             {

@@ -1,6 +1,7 @@
 // Stand-in for a PAX terminal's POSitive WebLink REST API (HTTPS, default port 8080), answering only
 // what PaxWebLink calls: pair, status, transaction start, poll and cancel. The outcome comes from the
-// amount in pence: ..05 declined, ..03 approved with a signature, otherwise approved with PIN.
+// amount in pence: ..05 declined, ..03 approved with a signature, ..06 approved with a final reply
+// whose content type names the windows-1252 character set, otherwise approved with PIN.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,7 +114,7 @@ namespace TerminalStandIns
                 return Results.Json(new Dictionary<string, object> { ["DisplayData"] = transaction.Stages.Take(transaction.Shown) }, HttpsStandIn.Json, statusCode: 202);
             }
             transaction.Result ??= Complete(transaction);
-            return Results.Json(transaction.Result, HttpsStandIn.Json);
+            return transaction.Amount % 100 == 6 ? HttpsStandIn.Windows1252(transaction.Result) : Results.Json(transaction.Result, HttpsStandIn.Json);
         }
 
         private IResult Cancel(HttpContext context)

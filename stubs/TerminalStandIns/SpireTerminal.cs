@@ -236,8 +236,10 @@ namespace TerminalStandIns
                     Status(0, "DECLINED");
                 }
 
-                var emv = Concat(new byte[] { 0x9f, 0x06, 0x07, 0xa0, 0x00, 0x00, 0x00, 0x03, 0x10, 0x10, 0x9f, 0x26, 0x08 },
-                                 RandomNumberGenerator.GetBytes(8), new byte[] { 0x9f, 0x27, 0x01, 0x80 });
+                var emv = Concat(new byte[] { 0x4f, 0x07, 0xa0, 0x00, 0x00, 0x00, 0x03, 0x10, 0x10 },
+                                 new byte[] { 0x9f, 0x06, 0x07, 0xa0, 0x00, 0x00, 0x00, 0x03, 0x10, 0x10, 0x9f, 0x26, 0x08 },
+                                 RandomNumberGenerator.GetBytes(8), new byte[] { 0x9f, 0x4b, 0x81, 0x80 }, RandomNumberGenerator.GetBytes(128),
+                                 new byte[] { 0x9f, 0x27, 0x01, 0x80 });
                 var description = Encoding.ASCII.GetBytes("VISA CREDIT");
                 Send(Final((byte)(approved ? 0x00 : 0x04), Concat(
                     new byte[] { 0x29 }, BcdBytes(TerminalId, 4),

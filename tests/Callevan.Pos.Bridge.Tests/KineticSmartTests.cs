@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -65,6 +66,9 @@ namespace Callevan.Pos.Bridge.Tests
         public void SaleAndRefundAreAuthorised()
         {
             var terminal = LoggedIn();
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            terminal.TerminalConfiguration.EnableDebugLogging = true;
+            terminal.TerminalConfiguration.DebugLogPath = path;
             var statuses = new List<TransactionStatus>();
             var states = new List<TerminalState>();
             terminal.StatusUpdate += (s, e) => { statuses.Add(e.Status); states.Add(terminal.TerminalState); };
@@ -83,9 +87,17 @@ namespace Callevan.Pos.Bridge.Tests
             Assert.Equal(CardType.MastercardDebit, detail.CardType);
             Assert.Equal(CardInputMethod.Chip, detail.CardInputMethod);
             Assert.Equal("2812", detail.ExpiryDate);
+            var log = File.ReadAllText(Path.Combine(path, $"CallevanBridge_{DateTime.Now:yyyyMMdd}.log"));
+            Assert.Contains("\"card_verification_value\":\"\"", log);
+            Assert.DoesNotContain("\"card_verification_value\":\"737\"", log);
 
             Assert.Equal(TransactionResult.Authorised, terminal.StartTransaction(TransactionType.Refund, 500));
             Assert.Equal(TransactionResult.Declined, terminal.StartTransaction(TransactionType.Sale, 1005));
+
+            // A reply the till can't read ends the sale in error, not in endless polling
+            Assert.Equal(TransactionResult.Error, Till.BoundedSale(terminal, 1006));
+            Assert.IsType<InvalidOperationException>(terminal.LastError.InnerException);
+            Directory.Delete(path, true);
         }
 
         [Fact]

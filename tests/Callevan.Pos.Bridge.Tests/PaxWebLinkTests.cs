@@ -87,6 +87,10 @@ namespace Callevan.Pos.Bridge.Tests
             Assert.Equal(TransactionResult.Authorised, terminal.StartTransaction(TransactionType.Refund, 500));
             Assert.Equal(detail.ReceiptNumber + 1, terminal.TransactionDetail.ReceiptNumber);
             Assert.Equal(TransactionResult.Declined, terminal.StartTransaction(TransactionType.Sale, 1005));
+
+            // A reply the till can't read ends the sale in error, not in endless polling
+            Assert.Equal(TransactionResult.Error, Till.BoundedSale(terminal, 1006));
+            Assert.IsType<InvalidOperationException>(terminal.LastError.InnerException);
         }
 
         [Fact]

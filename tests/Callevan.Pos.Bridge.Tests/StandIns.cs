@@ -26,6 +26,17 @@ namespace Callevan.Pos.Bridge.Tests
             terminal.Cancel();
             return sale;
         }
+
+        /// <summary>Runs a sale, cancelling it from this thread if it has not ended within ten seconds.</summary>
+        public static TransactionResult BoundedSale(TerminalBase terminal, int amount)
+        {
+            var sale = Task.Run(() => terminal.StartTransaction(TransactionType.Sale, amount));
+            if (!sale.Wait(10000))
+            {
+                terminal.Cancel();
+            }
+            return sale.Result;
+        }
     }
 
     /// <summary>A terminal stand-in and the information host it hands its transactions to, on free ports.</summary>

@@ -47,6 +47,22 @@ namespace Callevan.Pos.Bridge.Tests
         [Fact]
         public void PaxRaisesTimeoutWhileTheTillWaits()
         {
+            // A terminal whose connection queue is full drops the request: Connect gives up after LoginTimeout
+            var full = new TcpListener(IPAddress.Loopback, 0);
+            full.Start(0);
+            using (var queued = new TcpClient())
+            {
+                var port = ((IPEndPoint)full.LocalEndpoint).Port;
+                queued.Connect(IPAddress.Loopback, port);
+                var terminal = Driver(8080, port);
+                terminal.TerminalConfiguration.Hostname = "127.0.0.1";
+                terminal.TerminalConfiguration.LoginTimeout = 500;
+                var stopwatch = Stopwatch.StartNew();
+                Assert.False(terminal.Connect());
+                Assert.True(stopwatch.ElapsedMilliseconds < 5000);
+            }
+            full.Stop();
+
             using (var silent = new SilentTerminal())
             {
                 var terminal = Driver(8080, silent.Port);

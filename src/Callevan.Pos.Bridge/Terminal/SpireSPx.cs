@@ -842,7 +842,7 @@ namespace Callevan.Pos.Bridge.Terminal
           return;
         }
 
-        char[] chars = Encoding.UTF7.GetChars(response, 3, response.Length - 3);
+        char[] chars = Encoding.Latin1.GetChars(response, 3, response.Length - 3);
         StringBuilder sb = new StringBuilder(_partialReceipt);
         foreach (char c in chars)
         {
@@ -938,7 +938,8 @@ namespace Callevan.Pos.Bridge.Terminal
     {
       if (line.Contains(target))
       {
-        var value = line.Substring(line.IndexOf(target, StringComparison.OrdinalIgnoreCase) + target.Length, length).Trim();
+        var start = line.IndexOf(target, StringComparison.OrdinalIgnoreCase) + target.Length;
+        var value = line.Substring(start, Math.Min(length, line.Length - start)).Trim();
         if (Regex.IsMatch(value, "[0-9]{2}/[0-9]{2}"))
         {
           return value.Substring(3, 2) + value.Substring(0, 2);

@@ -66,8 +66,8 @@ namespace Callevan.Pos.Bridge.Utility
         /// <returns></returns>
         public static int GetInt32(byte[] source, int index, int length, bool isLittleEndian)
         {
-            var target = new byte[length];
-            Array.ConstrainedCopy(source, index, target, 0, length);
+            var target = new byte[4];
+            Array.ConstrainedCopy(source, index, target, isLittleEndian ? 0 : 4 - length, length);
             if (BitConverter.IsLittleEndian != isLittleEndian)
                 Array.Reverse(target);
             return BitConverter.ToInt32(target, 0);

@@ -58,6 +58,7 @@ namespace Callevan.Pos.Bridge.Utility
                     var result = c.BeginConnect(host, port, null, null);
 
                     var success = result.AsyncWaitHandle.WaitOne(timeout);
+                    if (!success) { return false; }
 
                     c.EndConnect(result);
 

@@ -15,7 +15,11 @@ namespace Callevan.Pos.Bridge.Utility
 			using (var dataStream = new MemoryStream())
 			{
 				dataStream.Write(Tag, 0, Tag.Length);
-				dataStream.WriteByte(Length);
+				if (Value.Length > 0x7F)
+					dataStream.WriteByte((byte)(Value.Length > 0xFF ? 0x82 : 0x81));
+				if (Value.Length > 0xFF)
+					dataStream.WriteByte((byte)(Value.Length >> 8));
+				dataStream.WriteByte((byte)Value.Length);
 				dataStream.Write(Value, 0, Value.Length);
 				return dataStream.ToArray();
 			}

@@ -58,7 +58,7 @@ namespace Callevan.Pos.Bridge.Utility
 
             while (i < expression.Length)
             {
-                var tagLength = (((expression[i] & 0x0F) == 0x0F) ? 2 : 1);
+                var tagLength = (((expression[i] & 0x1F) == 0x1F) ? 2 : 1);
                 var tagByte = new byte[tagLength];
 
                 if (tagLength >= expression.Length - i)

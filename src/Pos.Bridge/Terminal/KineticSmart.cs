@@ -420,7 +420,7 @@ namespace Callevan.Pos.Bridge.Terminal
                 {
                     Debug(DebugLogType.Tx, url);
 
-                    CancellationTokenSource cts = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
+                    using CancellationTokenSource cts = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
 
                     HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, url);
 
@@ -479,7 +479,7 @@ namespace Callevan.Pos.Bridge.Terminal
                 {
                     Debug(DebugLogType.Tx, url);
 
-                    CancellationTokenSource cancellationTokenSource = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
+                    using CancellationTokenSource cancellationTokenSource = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
 
                     HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, url);
 
@@ -698,7 +698,7 @@ namespace Callevan.Pos.Bridge.Terminal
                         "Basic",
                         credentials);
 
-                    CancellationTokenSource cancellationTokenSource = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
+                    using CancellationTokenSource cancellationTokenSource = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
 
                     HttpResponseMessage response =
                         _httpClient.SendAsync(httpRequestMessage, cancellationTokenSource.Token).Result;
@@ -712,10 +712,10 @@ namespace Callevan.Pos.Bridge.Terminal
                         int cvvDataPosStart = responseText.IndexOf(':', cvvTokenPos);
                         if (cvvDataPosStart != -1)
                         {
-                            int cvvDataPosEnd = responseText.IndexOf(',', cvvDataPosStart);
+                            int cvvDataPosEnd = responseText.IndexOfAny(new[] { ',', '}' }, cvvDataPosStart);
                             int cvvDataStart = responseText.IndexOf('"', cvvDataPosStart);
                             int cvvDataEnd = responseText.IndexOf('"', ++cvvDataStart);
-                            if (cvvDataStart < cvvDataEnd && cvvDataEnd < cvvDataPosEnd)
+                            if (cvvDataPosStart < cvvDataStart && cvvDataStart < cvvDataEnd && cvvDataEnd < cvvDataPosEnd)
                             {
                                 responseText = responseText.Remove(cvvDataStart, cvvDataEnd - cvvDataStart);
                             }
@@ -731,7 +731,7 @@ namespace Callevan.Pos.Bridge.Terminal
                     /* CRUDE MEASURE TO BRING UUID INTO JSON FORMAT */
                     responseText = responseText.Replace($"{uuid:D}", TransactionResponse.ResultDetailName);
 
-                    byte[] data = Encoding.ASCII.GetBytes(responseText);
+                    byte[] data = Encoding.UTF8.GetBytes(responseText);
 
                     TransactionResponse decodedResponse = FromJson<TransactionResponse>(data);
 
@@ -761,8 +761,8 @@ namespace Callevan.Pos.Bridge.Terminal
                         {
                             continue;
                         }
-                        throw;
                     }
+                    throw;
                 }
 
                 Thread.Sleep(TerminalConfiguration.PollFrequency);
@@ -799,8 +799,7 @@ namespace Callevan.Pos.Bridge.Terminal
             }
             catch (Exception ex)
             {
-                LastError = new ApplicationException("Error deserialising T", ex);
-                return default;
+                throw new ApplicationException("Error deserialising T", ex);
             }
         }
 

@@ -388,7 +388,7 @@ namespace Callevan.Pos.Bridge.Terminal
                     Debug(DebugLogType.Tx, uri.ToString());
 
                     // Create cancellation for maximum waiting time
-                    var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
+                    using var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
 
                     // Create request
                     var request = new HttpRequestMessage(HttpMethod.Delete, uri);
@@ -439,7 +439,7 @@ namespace Callevan.Pos.Bridge.Terminal
                     Debug(DebugLogType.Tx, uri.ToString());
 
                     // Create cancellation for maximum waiting time
-                    var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
+                    using var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
 
                     // Create request
                     var request = new HttpRequestMessage(HttpMethod.Get, uri);
@@ -496,7 +496,7 @@ namespace Callevan.Pos.Bridge.Terminal
                     Debug(DebugLogType.Tx, uri.ToString());
 
                     // Create cancellation for maximum waiting time
-                    var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
+                    using var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
 
                     // Create request
                     var request = new HttpRequestMessage(HttpMethod.Get, uri);
@@ -546,7 +546,7 @@ namespace Callevan.Pos.Bridge.Terminal
                     Debug(DebugLogType.Tx, uri.ToString());
 
                     // Create cancellation for maximum waiting time
-                    var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
+                    using var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
 
                     // Create request
                     var request = new HttpRequestMessage(HttpMethod.Post, uri);
@@ -658,7 +658,7 @@ namespace Callevan.Pos.Bridge.Terminal
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", TerminalConfiguration.Password);
 
                     // Get response
-                    var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
+                    using var cancellationToken = CreateCancellationToken(TerminalConfiguration.RequestTimeout);
                     var response = _httpClient.SendAsync(request, cancellationToken.Token).Result;
                     string responseBody = response.Content.ReadAsStringAsync().Result;
                     if (responseBody != debugTrack)
@@ -691,8 +691,9 @@ namespace Callevan.Pos.Bridge.Terminal
                         ex.InnerException is HttpRequestException)
                             if (OnTimeout(timeoutEventSource, ++retry, startTime))
                                 continue;
-                            else
-                                throw;
+
+                    // Rethrow other errors
+                    throw;
 
                 }
 
@@ -772,8 +773,7 @@ namespace Callevan.Pos.Bridge.Terminal
             }
             catch (Exception ex)
             {
-                LastError = new ApplicationException($"Error deserialising {nameof(T)}", ex);
-                return null;
+                throw new ApplicationException($"Error deserialising {nameof(T)}", ex);
             }
         }
 
