@@ -18,10 +18,10 @@ namespace Callevan.Pos.Bridge
         {
             switch (port)
             {
-                case 8080: return new PaxWebLink();
-                case 44443: return new KineticSmart();
-                case 22000: return new SpireSPx();
-                case 0: return new Simulator();
+                case PaxWebLink.AutoDetectPort: return new PaxWebLink();
+                case KineticSmart.AutoDetectPort: return new KineticSmart();
+                case SpireSPx.AutoDetectPort: return new SpireSPx();
+                case Simulator.AutoDetectPort: return new Simulator();
 
                 default: throw new ArgumentOutOfRangeException(nameof(port), "Unknown port number");
             }
