@@ -972,7 +972,7 @@ namespace Callevan.Pos.Bridge.Terminal
                 PrintReceiptsOnTerminal = false,
                 LoginTimeout = 10_000,
                 RequestTimeout = 10_000,
-                SharedLoginTimeout = 3_0000,
+                SharedLoginTimeout = 30_000,
                 TransactionTimeout = 10 * 60_000,
             };
 
