@@ -446,10 +446,10 @@ namespace Callevan.Pos.Bridge.Terminal
 
                     return result;
                 }
-                catch (AggregateException webException)
+                catch (AggregateException aggregateException)
                 {
-                    if ((webException.InnerException is TaskCanceledException ||
-                         webException.InnerException is HttpRequestException))
+                    if ((aggregateException.InnerException is TaskCanceledException ||
+                         aggregateException.InnerException is HttpRequestException))
                     {
                         if (OnTimeout(timeoutEventSource, ++timeoutAttempts, commandIssuedTime))
                         {
@@ -501,10 +501,10 @@ namespace Callevan.Pos.Bridge.Terminal
 
                     return result;
                 }
-                catch (AggregateException webException)
+                catch (AggregateException aggregateException)
                 {
-                    if ((webException.InnerException is TaskCanceledException ||
-                         webException.InnerException is HttpRequestException))
+                    if ((aggregateException.InnerException is TaskCanceledException ||
+                         aggregateException.InnerException is HttpRequestException))
                     {
                         /* If a timeout is triggered, then check whether we should start polling */
                         if (OnTimeout(timeoutEventSource, ++timeoutAttempts, commandIssuedTime))
@@ -753,9 +753,9 @@ namespace Callevan.Pos.Bridge.Terminal
                         url = $"{ApiUrl}/api/v1/transaction.json?uuid={uuid:D}";
                     }
                 }
-                catch (AggregateException webException)
+                catch (AggregateException aggregateException)
                 {
-                    if (webException.InnerException is TaskCanceledException || webException.InnerException is HttpRequestException)
+                    if (aggregateException.InnerException is TaskCanceledException || aggregateException.InnerException is HttpRequestException)
                     {
                         if (OnTimeout(timeoutEventSource, ++timeoutAttempts, commandIssuedTime))
                         {
@@ -899,11 +899,11 @@ namespace Callevan.Pos.Bridge.Terminal
         /// <summary>
         ///     Translates the terminal status from the terminal to enumeration required by caller
         /// </summary>
-        /// <param name="statusStatus">Transaction status as reported by the terminal</param>
+        /// <param name="status">Transaction status as reported by the terminal</param>
         /// <returns><see cref="TransactionStatus" /> as required by POS</returns>
-        private static TransactionStatus GetStatusType(string statusStatus)
+        private static TransactionStatus GetStatusType(string status)
         {
-            switch (statusStatus)
+            switch (status)
             {
                 case "Enter tip amount":
                     return TransactionStatus.AwaitingCustomerInput;
