@@ -439,7 +439,7 @@ namespace Callevan.Pos.Bridge.Terminal
 
         private CardMethod DeriveCardMethod()
         {
-            var input = (int)(TransactionDetail.Amount % 10000 / 1000);
+            var input = TransactionDetail.Amount % 10000 / 1000;
 
             switch (input)
             {
@@ -458,7 +458,7 @@ namespace Callevan.Pos.Bridge.Terminal
 
         private CardType DeriveCardType()
         {
-            var input = (int)(TransactionDetail.Amount % 1000 / 100);
+            var input = TransactionDetail.Amount % 1000 / 100;
 
             switch (input)
             {
@@ -489,7 +489,7 @@ namespace Callevan.Pos.Bridge.Terminal
 
         private TransactionResult DeriveTransactionResult()
         {
-            var result = (int) (TransactionDetail.Amount % 100);
+            var result = TransactionDetail.Amount % 100;
 
             switch (result)
             {
@@ -655,7 +655,7 @@ namespace Callevan.Pos.Bridge.Terminal
             TerminalCapabilities = new TerminalCapabilities(this)
             {
                 ConnectionType = ConnectionType.AdHoc,
-                HasReceiptPrinter = Bridge.TriState.False,
+                HasReceiptPrinter = TriState.False,
                 SupportsCurrencySelection = true,
                 SupportsDeviceDiscovery = true,
                 SupportsReconciliation = true,

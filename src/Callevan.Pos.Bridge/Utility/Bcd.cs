@@ -128,9 +128,9 @@ namespace Callevan.Pos.Bridge.Utility
                 for (var i = index + length - 1; i >= index; i--)
                 {
                     var t = source[i];
-                    result += (int)(t & 0x0F) * digit;
+                    result += (t & 0x0F) * digit;
                     digit *= 10;
-                    result += (int)(t >> 4) * digit;
+                    result += (t >> 4) * digit;
                     digit *= 10;
                 }
                 return result;
