@@ -442,9 +442,7 @@ namespace Callevan.Pos.Bridge.Terminal
 
                     Debug(DebugLogType.Rx, httpResponseMessage.Content.ReadAsStringAsync().Result);
 
-                    TOutput result = FromJson<TOutput>(httpResponseMessage.Content.ReadAsByteArrayAsync().Result);
-
-                    return result;
+                    return FromJson<TOutput>(httpResponseMessage.Content.ReadAsByteArrayAsync().Result);
                 }
                 catch (AggregateException aggregateException)
                 {
@@ -497,9 +495,7 @@ namespace Callevan.Pos.Bridge.Terminal
 
                     Debug(DebugLogType.Rx, httpResponseMessage.Content.ReadAsStringAsync().Result);
 
-                    T result = FromJson<T>(httpResponseMessage.Content.ReadAsByteArrayAsync().Result);
-
-                    return result;
+                    return FromJson<T>(httpResponseMessage.Content.ReadAsByteArrayAsync().Result);
                 }
                 catch (AggregateException aggregateException)
                 {
@@ -603,15 +599,13 @@ namespace Callevan.Pos.Bridge.Terminal
                 return null;
             }
 
-            DiscoveredTerminal discoveredTerminal = new DiscoveredTerminal
+            return new DiscoveredTerminal
             {
                 Name = response.Name,
                 Hostname = uriResult.Host,
                 Port = uriResult.Port,
                 SerialNumber = response.Id
             };
-
-            return discoveredTerminal;
         }
 
         /// <summary>
@@ -793,8 +787,7 @@ namespace Callevan.Pos.Bridge.Terminal
                 using (MemoryStream stream = new MemoryStream(data))
                 {
                     DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(T));
-                    T result = (T) deserializer.ReadObject(stream);
-                    return result;
+                    return (T) deserializer.ReadObject(stream);
                 }
             }
             catch (Exception ex)
