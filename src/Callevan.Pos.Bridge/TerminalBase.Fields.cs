@@ -267,7 +267,7 @@ namespace Callevan.Pos.Bridge
                 if (forceRefresh || string.IsNullOrEmpty(TransactionDetail.CrossReference))
                 {
                     Debug(method, "Web Service Start");
-                    var encoder = new Messaging.MessageEncoder("\x1c", true, true);
+                    var encoder = new Messaging.MessageEncoder(StringExtensions.FS, true, true);
                     encoder.AddField(TransactionDetail.MerchantId);
                     encoder.AddField(TerminalConfiguration.CallevanApiKey);
                     encoder.AddField(TransactionDetail.TerminalId);
@@ -297,7 +297,7 @@ namespace Callevan.Pos.Bridge
                     Debug(method, "Web Service Complete");
 
                     if (response.IsEmpty()) { return false; }
-                    var decoder = new Messaging.MessageDecoder("\x1c", true, true, response);
+                    var decoder = new Messaging.MessageDecoder(StringExtensions.FS, true, true, response);
                     TransactionDetail.CrossReference = decoder[0].GetString();
                     TransactionDetail.ExpiryDate = decoder[5].GetString();
                     TransactionDetail.StartDate = decoder[6].GetString();

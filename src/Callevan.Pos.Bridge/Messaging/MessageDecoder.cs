@@ -45,7 +45,7 @@ namespace Callevan.Pos.Bridge.Messaging
 
             if (HasSTX)
             {
-                if (data.StartsWith("\u0002"))
+                if (data.StartsWith(StringExtensions.STX))
                 {
                     data = data.RemoveStart(1);
                 }
@@ -57,7 +57,7 @@ namespace Callevan.Pos.Bridge.Messaging
 
             if (HasETX)
             {
-                if (data.EndsWith("\u0003"))
+                if (data.EndsWith(StringExtensions.ETX))
                 {
                     data = data.RemoveEnd(1);
                 }

@@ -46,14 +46,14 @@ namespace Callevan.Pos.Bridge.Messaging
 
             if (HasSTX)
             {
-                encodedMessage.Append("\u0002");
+                encodedMessage.Append(StringExtensions.STX);
             }
 
             encodedMessage.Append(string.Join(FieldSeparator, Fields.ToArray()));
 
             if (HasETX)
             {
-                encodedMessage.Append("\u0003");
+                encodedMessage.Append(StringExtensions.ETX);
             }
 
             return encodedMessage.ToString();
