@@ -4,7 +4,7 @@ namespace Callevan.Pos.Bridge
     /// Type definition for time-out event handler.
     /// </summary>
     /// <param name="sender">
-    /// The event sender. This is usually the <see cref="SmartPinPad"/> instance.
+    /// The event sender. This is usually the <see cref="TerminalBase"/> instance.
     /// </param>
     /// <param name="e">
     /// The <see cref="TimeoutEventArgs"/>.
