@@ -1,4 +1,3 @@
-using Callevan.Pos.Bridge;
 namespace Callevan.Pos.Bridge
 {
     /// <summary>
